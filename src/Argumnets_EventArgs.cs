@@ -38,4 +38,17 @@ namespace BelteRio.API
     {
         public int SelIrp { get; set; }
     }
+
+    /// <summary>
+    /// Eventargs handed to eInvoiceSession.LogAPITxn with the outcome of each API Txn
+    /// </summary>
+    public class APITxnLogArgs : EventArgs
+    {
+        public string ApiAction { get; set; }
+        public bool IsSuccess { get; set; }
+        public string ErrCode { get; set; }
+        public string OutcomeMsg { get; set; }
+        public string ErrInfo { get; set; }
+        public List<RespErrDetailsPl> ErrorDetails { get; set; }
+    }
 }

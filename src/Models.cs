@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using Newtonsoft.Json;
 
 namespace BelteRio.API
 {
@@ -171,5 +173,242 @@ namespace BelteRio.API
             public string error_cd { get; set; }
             public string message { get; set; }
         }
+    }
+
+    /// <summary>
+    /// Authentication Request payload, sent RSA encrypted with the portal's public key
+    /// </summary>
+    public class AuthReqPl
+    {
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string AppKey { get; set; }
+        public bool ForceRefreshAccessToken { get; set; }
+    }
+
+    /// <summary>
+    /// Data of a successful Authentication Response. Sek is encrypted with the AppKey of the request
+    /// </summary>
+    public class AuthSuccessRespPl
+    {
+        public string ClientId { get; set; }
+        public string UserName { get; set; }
+        public string AuthToken { get; set; }
+        public string Sek { get; set; }
+        public string TokenExpiry { get; set; }
+    }
+
+    /// <summary>
+    /// Request payload of Generate IRN: the invoice with the portal's field names
+    /// </summary>
+    public class ReqPlGenIRN
+    {
+        public string Version { get; set; } = "1.1";
+        public TranDtlsPl TranDtls { get; set; }
+        public DocDtlsPl DocDtls { get; set; }
+        public PartyDtlsPl SellerDtls { get; set; }
+        public PartyDtlsPl BuyerDtls { get; set; }
+        public List<ItemPl> ItemList { get; set; }
+        public ValDtlsPl ValDtls { get; set; }
+
+        public class TranDtlsPl
+        {
+            public string TaxSch { get; set; } = "GST";
+            /// <summary>
+            /// One of Constants.SupplyTypeLst
+            /// </summary>
+            public string SupTyp { get; set; }
+            /// <summary>
+            /// One of Constants.RegRevLst
+            /// </summary>
+            public string RegRev { get; set; }
+            public string EcmGstin { get; set; }
+            public string IgstOnIntra { get; set; }
+        }
+
+        public class DocDtlsPl
+        {
+            /// <summary>
+            /// One of Constants.TypLst
+            /// </summary>
+            public string Typ { get; set; }
+            public string No { get; set; }
+            /// <summary>
+            /// dd/MM/yyyy
+            /// </summary>
+            public string Dt { get; set; }
+        }
+
+        public class PartyDtlsPl
+        {
+            public string Gstin { get; set; }
+            public string LglNm { get; set; }
+            public string TrdNm { get; set; }
+            /// <summary>
+            /// Place of supply, buyer only
+            /// </summary>
+            public string Pos { get; set; }
+            public string Addr1 { get; set; }
+            public string Addr2 { get; set; }
+            public string Loc { get; set; }
+            public int Pin { get; set; }
+            public string Stcd { get; set; }
+            public string Ph { get; set; }
+            public string Em { get; set; }
+        }
+
+        public class ItemPl
+        {
+            public string SlNo { get; set; }
+            public string PrdDesc { get; set; }
+            public string IsServc { get; set; }
+            public string HsnCd { get; set; }
+            public double Qty { get; set; }
+            /// <summary>
+            /// One of Constants.UnitLst
+            /// </summary>
+            public string Unit { get; set; }
+            public double UnitPrice { get; set; }
+            public double TotAmt { get; set; }
+            public double Discount { get; set; }
+            public double AssAmt { get; set; }
+            public double GstRt { get; set; }
+            public double IgstAmt { get; set; }
+            public double CgstAmt { get; set; }
+            public double SgstAmt { get; set; }
+            public double CesAmt { get; set; }
+            public double OthChrg { get; set; }
+            public double TotItemVal { get; set; }
+        }
+
+        public class ValDtlsPl
+        {
+            public double AssVal { get; set; }
+            public double CgstVal { get; set; }
+            public double SgstVal { get; set; }
+            public double IgstVal { get; set; }
+            public double CesVal { get; set; }
+            public double Discount { get; set; }
+            public double OthChrg { get; set; }
+            public double RndOffAmt { get; set; }
+            public double TotInvVal { get; set; }
+        }
+    }
+
+    /// <summary>
+    /// Response payload of Generate IRN, Get IRN and Get IRN by Doc Details. The last four members are set by eInvoiceAPI.ParseIrnResp
+    /// </summary>
+    public class RespPlGenIRN
+    {
+        public long AckNo { get; set; }
+        public string AckDt { get; set; }
+        public string Irn { get; set; }
+        public string SignedInvoice { get; set; }
+        public string SignedQRCode { get; set; }
+        public string Status { get; set; }
+        public long? EwbNo { get; set; }
+        public string EwbDt { get; set; }
+        public string EwbValidTill { get; set; }
+        public RespGenIRNInvData ExtractedSignedInvoiceData { get; set; }
+        public RespGenIRNQrCodeData ExtractedSignedQrCode { get; set; }
+        public string JwtIssuer { get; set; }
+        [JsonIgnore]
+        public Bitmap QrCodeImage { get; set; }
+    }
+
+    /// <summary>
+    /// data of the SignedInvoice: the invoice as registered with its Irn, AckNo and AckDt
+    /// </summary>
+    public class RespGenIRNInvData : ReqPlGenIRN
+    {
+        public long AckNo { get; set; }
+        public string AckDt { get; set; }
+        public string Irn { get; set; }
+    }
+
+    /// <summary>
+    /// data of the SignedQRCode
+    /// </summary>
+    public class RespGenIRNQrCodeData
+    {
+        public string SellerGstin { get; set; }
+        public string BuyerGstin { get; set; }
+        public string DocNo { get; set; }
+        public string DocTyp { get; set; }
+        public string DocDt { get; set; }
+        public double TotInvVal { get; set; }
+        public int ItemCnt { get; set; }
+        public string MainHsnCode { get; set; }
+        public string Irn { get; set; }
+        public string IrnDt { get; set; }
+    }
+
+    public class ReqPlCancelIRN
+    {
+        public string Irn { get; set; }
+        public string CnlRsn { get; set; }
+        public string CnlRem { get; set; }
+    }
+
+    public class RespPlGetGSTIN
+    {
+        public string Gstin { get; set; }
+        public string TradeName { get; set; }
+        public string LegalName { get; set; }
+        public string AddrBnm { get; set; }
+        public string AddrBno { get; set; }
+        public string AddrFlno { get; set; }
+        public string AddrSt { get; set; }
+        public string AddrLoc { get; set; }
+        public int StateCode { get; set; }
+        public int AddrPncd { get; set; }
+        public string TxpType { get; set; }
+        public string Status { get; set; }
+        public string BlkStatus { get; set; }
+        public string DtReg { get; set; }
+        public string DtDReg { get; set; }
+    }
+
+    public class ReqPlGenEwbByIRN
+    {
+        public string Irn { get; set; }
+        public int Distance { get; set; }
+        public string TransMode { get; set; }
+        public string TransId { get; set; }
+        public string TransName { get; set; }
+        public string TransDocDt { get; set; }
+        public string TransDocNo { get; set; }
+        public string VehNo { get; set; }
+        public string VehType { get; set; }
+    }
+
+    public class RespGetEWBByIRN
+    {
+        public long EwbNo { get; set; }
+        public string EwbDt { get; set; }
+        public string EwbValidTill { get; set; }
+        public string Status { get; set; }
+    }
+
+    public class ReqPlCancelEWB
+    {
+        public long ewbNo { get; set; }
+        public int cancelRsnCode { get; set; }
+        public string cancelRmrk { get; set; }
+    }
+
+    public class RespPlCancelEWB
+    {
+        public string ewayBillNo { get; set; }
+        public string cancelDate { get; set; }
+    }
+
+    /// <summary>
+    /// Response of VerifySignedInvoice: whether the signature of the SignedInvoice holds
+    /// </summary>
+    public class VerifyRespPl
+    {
+        public bool IsVerified { get; set; }
+        public string Message { get; set; }
     }
 }

@@ -71,7 +71,7 @@ namespace BelteRio.API
                         return LoginDetailsList.Find(x => x.IRP == SelIrp); // Find eInvoice Login Details of Selected IRP 
                     else // Else: Create Template for Selected IRP
                     {
-                        var tmpLoginDetails = JsonConvert.DeserializeObject<eInvoiceAPILoginDetails>(File.ReadAllText(FileName));
+                        var tmpLoginDetails = LoginDetailsList.FirstOrDefault() ?? new eInvoiceAPILoginDetails();
                         tmpLoginDetails.IRP = SelIrp;
                         return tmpLoginDetails;
                     }

@@ -141,7 +141,7 @@ namespace BelteRio.API
 
         }
 
-        public static async Task<TxnRespWithObj<string>> GetApiAsync(eInvoiceSession EinvSession, string UrlSegments, string ApiAction, Dictionary<string, string> dictionary)
+        public static async Task<TxnRespWithObj<string>> GetApiAsync(eInvoiceSession EinvSession, string UrlSegments, string ApiAction, Dictionary<string, string> dictionary = null)
         {
             string strUrl = "";
             bool isSuccess = false;

@@ -552,6 +552,14 @@ namespace BelteRio.API
                 request.AddHeader("password", eInvSession.eInvApiSetting.AspPassword);
                 request.AddHeader("Content-Type", "application/json; charset=utf-8");
                 request.RequestFormat = DataFormat.Json;
+                request.AddQueryParameter("UpiId", UpiId);
+                request.AddQueryParameter("PayeeName", PayeeName);
+                request.AddQueryParameter("BankAc", BankAc);
+                request.AddQueryParameter("Ifsc", Ifsc);
+                request.AddQueryParameter("InvNo", InvNo);
+                request.AddQueryParameter("InvDt", InvDt);
+                request.AddQueryParameter("InvAmt", InvAmt.ToString(CultureInfo.InvariantCulture));
+                request.AddQueryParameter("QrCodeSize", QrCodeSize.ToString());
                 byte[] ImageBytes = client.DownloadData(request);
                 using (MemoryStream ImageStream = new MemoryStream(ImageBytes))
                 {

@@ -102,6 +102,8 @@ namespace BelteRio.API
         {
 
             StartingApiTxn?.Invoke(this, null);
+            if (CallFromAuthAPI)
+                StartingRefreshAuthToken?.Invoke(this, null);
             TxnResp startResp = new TxnResp();
             startResp.IsSuccess = true;
 
