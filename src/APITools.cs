@@ -28,7 +28,6 @@ namespace BelteRio.API
             JObject body = null;
             try { body = JObject.Parse(response.Content); } catch { }
             List<RespErrDetailsPl> errorDetails = null;
-            JToken status = body?.GetValue("Status", StringComparison.OrdinalIgnoreCase);
             if (body?["status_cd"] != null) // GSP Error
             {
                 RespGSPErr gspErr = body.ToObject<RespGSPErr>();
@@ -41,7 +40,7 @@ namespace BelteRio.API
                 errorDetails = ewbErrCode.errorCodes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(code => new RespErrDetailsPl { ErrorCode = code.Trim(), ErrorMessage = "EwayBill Error " + code.Trim() }).ToList();
             }
-            else if (status != null) // Portal response
+            else if (body?.GetValue("Status", StringComparison.OrdinalIgnoreCase) is JToken status) // Portal response
             {
                 if (status.ToObject<int>() == 1)
                     return SetAPITxnLogArgs(ApiAction, true, "Success");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using Newtonsoft.Json;
 
 namespace BelteRio.API
 {
@@ -312,7 +311,6 @@ namespace BelteRio.API
         public RespGenIRNInvData ExtractedSignedInvoiceData { get; set; }
         public RespGenIRNQrCodeData ExtractedSignedQrCode { get; set; }
         public string JwtIssuer { get; set; }
-        [JsonIgnore]
         public Bitmap QrCodeImage { get; set; }
     }
 

@@ -16,7 +16,7 @@ namespace BelteRio.API
             {
                 if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + @"EInv_Json"))
                     Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"EInv_Json");
-                File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"EInv_Json\" + EinvSession.eInvApiLoginDetails.UserName + "_" + UrlSegments + "_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".json", Payload);
+                File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + @"EInv_Json\" + EinvSession.eInvApiLoginDetails.UserName + "_" + UrlSegments.Replace("/", "") + "_" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".json", Payload);
             }
             return await PostAPIAsync(EinvSession, UrlSegments, Payload);
         }

@@ -271,7 +271,7 @@ namespace PortalStub
         void Verify(HttpListenerContext ctx, string body)
         {
             VerifyRespPl verifyResp = new VerifyRespPl { IsVerified = true, Message = "Signature of the SignedInvoice is valid" };
-            try { Jose.JWT.Decode(JsonConvert.DeserializeObject<RespPlGenIRN>(body).SignedInvoice, rsa); }
+            try { Jose.JWT.Decode((string)JObject.Parse(body)["SignedInvoice"], rsa); }
             catch (Exception ex) { verifyResp = new VerifyRespPl { IsVerified = false, Message = "Signature of the SignedInvoice does not hold: " + ex.Message }; }
             Reply(ctx, verifyResp);
         }

@@ -148,7 +148,7 @@ namespace BelteRio.API.Tests
         {
             var session = await Authenticated();
             var irn = await GenIRN(session);
-            var resp = await eInvoiceAPI.CancelIRNIRNAsync(session, new ReqPlCancelIRN { Irn = irn.Irn, CnlRsn = "1", CnlRem = "Wrong entry" });
+            var resp = await eInvoiceAPI.CancelIRNIRNAsync(session, new ReqPlCancelIRN { Irn = irn.Irn, CnlRsn = "1", CnlRem = "Wrong entry" }, true);
             Assert.True(resp.IsSuccess, resp.TxnOutcome);
             Assert.Equal(irn.Irn, resp.RespObj.Irn);
             Assert.Equal("CNL", (await eInvoiceAPI.GetEInvDetailsAsync(session, irn.Irn)).RespObj.Status);
