@@ -44,7 +44,7 @@ namespace PortalStub
         {
             public string AuthToken;
             public User User;
-            public byte[] Sek;
+            public string Sek;
             public DateTime Expiry;
         }
 
@@ -146,7 +146,7 @@ namespace PortalStub
             Token token = tokens.FindLast(t => t.User == user && t.Expiry > DateTime.Now);
             if (token == null || authReq.ForceRefreshAccessToken)
             {
-                token = new Token { AuthToken = RandomText(20), User = user, Sek = RandomBytes(32), Expiry = DateTime.Now.AddHours(6) };
+                token = new Token { AuthToken = RandomText(), User = user, Sek = Convert.ToBase64String(TPCrypto.GenAesKey()), Expiry = DateTime.Now.AddHours(6) };
                 tokens.Add(token);
             }
             AuthSuccessRespPl authResp = new AuthSuccessRespPl
@@ -154,7 +154,7 @@ namespace PortalStub
                 ClientId = data.AspUserId,
                 UserName = user.UserName,
                 AuthToken = token.AuthToken,
-                Sek = Convert.ToBase64String(Aes(token.Sek, Convert.FromBase64String(authReq.AppKey), true)),
+                Sek = TPCrypto.AesEncryptBase64(token.Sek, authReq.AppKey),
                 TokenExpiry = token.Expiry.ToString(DateFmt)
             };
             Reply(ctx, new { Status = 1, Data = authResp });
@@ -265,7 +265,7 @@ namespace PortalStub
             }
             rec.EwbStatus = "CNL";
             string json = JsonConvert.SerializeObject(new RespPlCancelEWB { ewayBillNo = cancelReq.ewbNo.ToString(), cancelDate = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture) });
-            Reply(ctx, new { status = "1", data = Convert.ToBase64String(Aes(Encoding.UTF8.GetBytes(json), token.Sek, true)) });
+            Reply(ctx, new { status = "1", data = Encrypt(json, token) });
         }
 
         void Verify(HttpListenerContext ctx, string body)
@@ -302,30 +302,16 @@ namespace PortalStub
         static string Decrypt(string body, Token token)
         {
             JObject reqPl = JObject.Parse(body);
-            return Encoding.UTF8.GetString(Aes(Convert.FromBase64String((string)(reqPl["Data"] ?? reqPl["data"])), token.Sek, false));
+            return TPCrypto.AesDecryptData((string)(reqPl["Data"] ?? reqPl["data"]), token.Sek);
         }
 
-        static byte[] Aes(byte[] input, byte[] key, bool encrypt)
-        {
-            using (AesManaged aes = new AesManaged { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
-            using (ICryptoTransform transform = encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor())
-                return transform.TransformFinalBlock(input, 0, input.Length);
-        }
+        static string Encrypt(string json, Token token) => TPCrypto.AesEncryptBase64(Convert.ToBase64String(Encoding.UTF8.GetBytes(json)), token.Sek);
 
-        static byte[] RandomBytes(int count)
-        {
-            byte[] bytes = new byte[count];
-            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
-                rng.GetBytes(bytes);
-            return bytes;
-        }
-
-        static string RandomText(int count) => Convert.ToBase64String(RandomBytes(count)).Replace('+', 'A').Replace('/', 'B').TrimEnd('=');
+        static string RandomText() => Convert.ToBase64String(TPCrypto.GenAesKey()).Replace('+', 'A').Replace('/', 'B').TrimEnd('=');
 
         void Ok(HttpListenerContext ctx, Token token, object respData)
         {
-            byte[] json = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(respData));
-            Reply(ctx, new RespPl { Status = 1, Data = Convert.ToBase64String(Aes(json, token.Sek, true)) });
+            Reply(ctx, new RespPl { Status = 1, Data = Encrypt(JsonConvert.SerializeObject(respData), token) });
         }
 
         void Fail(HttpListenerContext ctx, string errCode, string errMsg = null, object infoDtls = null)
