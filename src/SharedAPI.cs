@@ -110,6 +110,7 @@ namespace BelteRio.API
                     catch
                     {
                         strOutcome = "Error while decrypting or decoding data";
+                        txnLogArgs = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess = false, strOutcome);
                     }
                 }
                 if (isSuccess)
@@ -246,7 +247,15 @@ namespace BelteRio.API
                 return await PostAPIWithActionAsync(EinvSession, UrlSegments, Action, JsonPayload);
             }
 
-            RespPl respPL = JsonConvert.DeserializeObject<RespPl>(response.Content);
+            RespPl respPL = null;
+            try
+            {
+                respPL = JsonConvert.DeserializeObject<RespPl>(response.Content);
+            }
+            catch
+            {
+                strOutcome = "Error while Deserializing Responce Paylod";
+            }
             if ((isSuccess = txnLogArgs.IsSuccess))
             {
                 try
@@ -257,6 +266,7 @@ namespace BelteRio.API
                 catch
                 {
                     strOutcome = "Error while decrypting or decoding data";
+                    txnLogArgs = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess = false, strOutcome);
                 }
             }
             if (isSuccess)

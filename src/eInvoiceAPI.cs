@@ -48,7 +48,12 @@ namespace BelteRio.API
                 txnLogArgs = await APITools.ScanAPIResponse(eInvSession, "Auth", response);
                 RespAuthPl respPl = new RespAuthPl();
                 try { respPl = JsonConvert.DeserializeObject<RespAuthPl>(response.Content); }
-                catch (Exception cex) { return new TxnRespWithObj<eInvoiceSession> { IsSuccess = isSuccess, TxnOutcome = cex.Message + " - Error While Deserializing Responce", RespObj = eInvSession }; };
+                catch (Exception cex)
+                {
+                    txnLogArgs = APITools.SetAPITxnLogArgs("Auth", isSuccess = false, cex.Message + " - Error While Deserializing Responce", txnLogArgs.ErrCode, response.Content);
+                    eInvSession.LogAPITxn(txnLogArgs);
+                    return new TxnRespWithObj<eInvoiceSession> { IsSuccess = isSuccess, TxnOutcome = txnLogArgs.OutcomeMsg, RespObj = eInvSession };
+                };
 
                 if (isSuccess = txnLogArgs.IsSuccess)
                 {
@@ -63,11 +68,11 @@ namespace BelteRio.API
                         eInvSession.AuthTokenRefreshed(eInvSession.eInvApiLoginDetails.IRP);
                         txnLogArgs = APITools.SetAPITxnLogArgs("Auth", isSuccess, txnLogArgs.OutcomeMsg, "", "");
                     }
-                    catch (Exception dex) { isSuccess = false; txnLogArgs.OutcomeMsg = "Error while decrypting or decoding received data. " + dex.Message; }                
+                    catch (Exception dex) { txnLogArgs.IsSuccess = isSuccess = false; txnLogArgs.OutcomeMsg = "Error while decrypting or decoding received data. " + dex.Message; }                
                 }
                 else
                 {
-                    if (!string.IsNullOrEmpty(txnLogArgs.ErrCode) && !txnLogArgs.ErrCode.Contains("GSP")) txnLogArgs.ErrorDetails = respPl.ErrorDetails;
+                    if (!string.IsNullOrEmpty(txnLogArgs.ErrCode) && !txnLogArgs.ErrCode.Contains("GSP")) txnLogArgs.ErrorDetails = respPl?.ErrorDetails;
                 }
             }
             eInvSession.LogAPITxn(txnLogArgs);
@@ -201,7 +206,8 @@ namespace BelteRio.API
                 Options = options,
                 Format = ZXing.BarcodeFormat.QR_CODE
             };
-            respPlGenIRN.QrCodeImage = new Bitmap(barcodeWriter.Write(respPlGenIRN.SignedQRCode));
+            using (Bitmap qrCodeBitmap = barcodeWriter.Write(respPlGenIRN.SignedQRCode))
+                respPlGenIRN.QrCodeImage = new Bitmap(qrCodeBitmap);
             return respPlGenIRN;
         }
         #endregion
@@ -225,9 +231,9 @@ namespace BelteRio.API
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
                 }
-                catch
+                catch (Exception ex)
                 {
-                    txnRespWithObj.TxnOutcome = "";
+                    txnRespWithObj.TxnOutcome = ex.Message;
                     txnRespWithObj.IsSuccess = false;
                 }
 
@@ -476,8 +482,8 @@ namespace BelteRio.API
                     VerifyRespPl verifyRespPl = JsonConvert.DeserializeObject<VerifyRespPl>(response.Content);
                     txnRespWithObj = new TxnRespWithObj<VerifyRespPl>();
                     txnRespWithObj.RespObj = verifyRespPl;
-                    txnRespWithObj.IsSuccess = true;
-                    txnRespWithObj.TxnOutcome = "";
+                    txnRespWithObj.IsSuccess = response.IsSuccessful && verifyRespPl != null;
+                    txnRespWithObj.TxnOutcome = txnRespWithObj.IsSuccess ? "" : "HTTP Error " + (int)response.StatusCode + " " + response.StatusDescription + " " + response.ErrorMessage;
                 
             }
             catch (Exception ex)
@@ -563,7 +569,8 @@ namespace BelteRio.API
                 byte[] ImageBytes = client.DownloadData(request);
                 using (MemoryStream ImageStream = new MemoryStream(ImageBytes))
                 {
-                    txnRespWithObj.RespObj = new Bitmap(ImageStream);                   
+                    using (Bitmap StreamImage = new Bitmap(ImageStream))
+                        txnRespWithObj.RespObj = new Bitmap(StreamImage);
                 }
                 txnRespWithObj.IsSuccess = true;
                 txnRespWithObj.TxnOutcome = "Success";

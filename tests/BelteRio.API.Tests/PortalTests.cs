@@ -22,15 +22,53 @@ namespace BelteRio.API.Tests
 
         public PortalFixture()
         {
-            var freePort = new TcpListener(IPAddress.Loopback, 0);
-            freePort.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)freePort.LocalEndpoint).Port;
-            freePort.Stop();
+            Url = FreeUrl();
             portal = new Portal(Url + "/", AppDomain.CurrentDomain.BaseDirectory);
             eInvoiceSession.GspApiBaseUrl = Url + "/aspapi";
         }
 
         public void Dispose() => portal.Stop();
+
+        public static string FreeUrl()
+        {
+            var freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
+            return url;
+        }
+    }
+
+    /// <summary>
+    /// A server on a free port of 127.0.0.1 that gives every request the same answer: the faulty answers that the stand-in never gives
+    /// </summary>
+    public class SameAnswerServer : IDisposable
+    {
+        public readonly string Url = PortalFixture.FreeUrl();
+        readonly HttpListener listener = new HttpListener();
+
+        public SameAnswerServer(int statusCode, string content)
+        {
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(content);
+                try
+                {
+                    while (true)
+                    {
+                        var ctx = listener.GetContext();
+                        ctx.Response.StatusCode = statusCode;
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                }
+                catch { } // closed
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() => listener.Close();
     }
 
     /// <summary>
@@ -45,6 +83,14 @@ namespace BelteRio.API.Tests
         }
 
         static int docCount;
+
+        static LoggedSession SessionOf(SameAnswerServer server)
+        {
+            var session = new LoggedSession();
+            session.eInvApiSetting.AuthUrl = session.eInvApiSetting.BaseUrl = session.eInvApiSetting.CancelEwbUrl = server.Url;
+            session.eInvApiLoginDetails.Sek = Convert.ToBase64String(TPCrypto.GenAesKey());
+            return session;
+        }
 
         public PortalTests(PortalFixture fixture)
         {
@@ -154,6 +200,19 @@ namespace BelteRio.API.Tests
             Assert.Equal("CNL", (await eInvoiceAPI.GetEInvDetailsAsync(session, irn.Irn)).RespObj.Status);
         }
 
+        [Theory]
+        [InlineData(200, "{\"Status\":1,\"Data\":\"not encrypted\"}")]
+        [InlineData(502, "<html>Bad Gateway</html>")]
+        public async Task CancelAnswerThatCantBeReadFails(int statusCode, string content)
+        {
+            using (var server = new SameAnswerServer(statusCode, content))
+            {
+                var session = SessionOf(server);
+                Assert.False((await eInvoiceAPI.CancelIRNIRNAsync(session, new ReqPlCancelIRN { Irn = new string('0', 64), CnlRsn = "1", CnlRem = "Wrong entry" })).IsSuccess);
+                Assert.False((await eInvoiceAPI.CancelEWBAsync(session, new ReqPlCancelEWB { ewbNo = 1, cancelRsnCode = 2, cancelRmrk = "Order cancelled" }, "CANEWB")).IsSuccess);
+            }
+        }
+
         [Fact]
         public async Task GetIRNDetailsByIrn_UnknownIrnFails()
         {
@@ -244,6 +303,14 @@ namespace BelteRio.API.Tests
             string[] parts = irn.SignedInvoice.Split('.');
             irn.SignedInvoice = parts[0] + "." + Jose.Base64Url.Encode(System.Text.Encoding.UTF8.GetBytes("{\"data\":\"{}\"}")) + "." + parts[2];
             Assert.False((await eInvoiceAPI.VerifySignedInvoice(session, irn)).RespObj.IsVerified);
+            string gspApiBaseUrl = eInvoiceSession.GspApiBaseUrl;
+            using (var server = new SameAnswerServer(500, ""))
+                try
+                {
+                    eInvoiceSession.GspApiBaseUrl = server.Url;
+                    Assert.False((await eInvoiceAPI.VerifySignedInvoice(session, irn)).IsSuccess);
+                }
+                finally { eInvoiceSession.GspApiBaseUrl = gspApiBaseUrl; }
         }
 
         [Fact]
@@ -272,6 +339,20 @@ namespace BelteRio.API.Tests
             resp = await eInvoiceAPI.GetAuthTokenAsync(session);
             Assert.False(resp.IsSuccess);
             Assert.StartsWith("GSP101", resp.TxnOutcome);
+        }
+
+        [Theory]
+        [InlineData(502, "<html>Bad Gateway</html>")]
+        [InlineData(502, "")]
+        [InlineData(200, "{\"Status\":1}")]
+        public async Task AuthAnswerThatCantBeReadFailsAndIsLogged(int statusCode, string content)
+        {
+            using (var server = new SameAnswerServer(statusCode, content))
+            {
+                var session = SessionOf(server);
+                Assert.False((await eInvoiceAPI.GetAuthTokenAsync(session)).IsSuccess);
+                Assert.False(session.Log.Single().IsSuccess);
+            }
         }
 
         [Fact]
