@@ -46,7 +46,7 @@ namespace BelteRio.API
 
                 IRestResponse response = await client.ExecuteTaskAsync(request);
                 txnLogArgs = await APITools.ScanAPIResponse(eInvSession, "Auth", response);
-                RespAuthPl respPl = new RespAuthPl();
+                RespAuthPl respPl;
                 try { respPl = JsonConvert.DeserializeObject<RespAuthPl>(response.Content); }
                 catch (Exception cex)
                 {
@@ -91,8 +91,7 @@ namespace BelteRio.API
                 TxnRespWithObj<RespPlGenIRN> txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespPlGenIRN respPlGenIRN = new RespPlGenIRN();
-                    respPlGenIRN = eInvoiceAPI.ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    RespPlGenIRN respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
@@ -165,21 +164,17 @@ namespace BelteRio.API
 
         public static RespGenIRNInvData ExtractDataFromSignedInv(string SignedInvoice)
         {
-            RespGenIRNInvData signedData = new RespGenIRNInvData();            
             string base64JosePayload = Jose.JWT.Payload(SignedInvoice, true);
-            ExtractedRespGenIRN extractedDt = new ExtractedRespGenIRN();
-            extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
-            signedData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedDt.data);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            RespGenIRNInvData signedData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedDt.data);
             return signedData;
         }
 
         public static RespGenIRNQrCodeData ExtractDataFromSignedQRCode(string SignedQRCode)
         {
-            RespGenIRNQrCodeData signedData = new RespGenIRNQrCodeData();
             string base64JosePayload = Jose.JWT.Payload(SignedQRCode, true);
-            ExtractedRespGenIRN extractedDt = new ExtractedRespGenIRN();
-            extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
-            signedData = JsonConvert.DeserializeObject<RespGenIRNQrCodeData>(extractedDt.data);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            RespGenIRNQrCodeData signedData = JsonConvert.DeserializeObject<RespGenIRNQrCodeData>(extractedDt.data);
             return signedData;
         }
 
@@ -187,8 +182,7 @@ namespace BelteRio.API
         {
             RespPlGenIRN respPlGenIRN = JsonConvert.DeserializeObject<RespPlGenIRN>(RespContent);
             string base64JosePayload = Jose.JWT.Payload(respPlGenIRN.SignedInvoice, true);
-            ExtractedRespGenIRN extractedDt = new ExtractedRespGenIRN();
-            extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
             respPlGenIRN.ExtractedSignedInvoiceData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedDt.data);
             respPlGenIRN.JwtIssuer = extractedDt.iss;
             string base64JwtPayload = Jose.JWT.Payload(respPlGenIRN.SignedQRCode, true);
@@ -265,8 +259,7 @@ namespace BelteRio.API
                 TxnRespWithObj<RespPlGenIRN> txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespPlGenIRN respPlGenIRN = new RespPlGenIRN();
-                    respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    RespPlGenIRN respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
@@ -425,8 +418,7 @@ namespace BelteRio.API
                 TxnRespWithObj<RespPlCancelEWB> txnRespWithObj = new TxnRespWithObj<RespPlCancelEWB>();
                 try
                 {
-                    RespPlCancelEWB respPlCancelEWB = new RespPlCancelEWB();
-                    respPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
+                    RespPlCancelEWB respPlCancelEWB = JsonConvert.DeserializeObject<RespPlCancelEWB>(TxnResp.RespObj);
                     txnRespWithObj.RespObj = respPlCancelEWB;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
@@ -465,8 +457,6 @@ namespace BelteRio.API
         {
             TxnRespWithObj<VerifyRespPl> txnRespWithObj = null;
             bool isSuccess = false;
-            string strOutcome = "Errors in Printing E-Way Bill.";
-            ReqPl reqPL = new ReqPl();
             RestClient client = new RestClient(eInvoiceSession.GspApiBaseUrl + "/VerifySignedInvoice");
             RestRequest request = new RestRequest(Method.POST);
             request.AddHeader("Gstin", gstin);
@@ -488,7 +478,6 @@ namespace BelteRio.API
             }
             catch (Exception ex)
             {                
-                strOutcome = ex.Message;
                 if (txnRespWithObj == null) txnRespWithObj = new TxnRespWithObj<VerifyRespPl>();
                 txnRespWithObj.IsSuccess = isSuccess;
                 txnRespWithObj.TxnOutcome = ex.Message;
@@ -516,8 +505,7 @@ namespace BelteRio.API
                 TxnRespWithObj<RespPlGenIRN> txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespPlGenIRN respPlGenEwbByIRN = new RespPlGenIRN();
-                    respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    RespPlGenIRN respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
                     txnRespWithObj.RespObj = respPlGenEwbByIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
