@@ -44,9 +44,9 @@ namespace BelteRio.API
             TxnResp startTxnResp = await EinvSession.StartAPITxn();
             if (!(isSuccess = startTxnResp.IsSuccess))
             {
-                APITxnLogArgs txnLogArgs1 = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess, startTxnResp.TxnOutcome);
-                EinvSession.LogAPITxn(txnLogArgs1);
-                return new TxnRespWithObj<string>() { IsSuccess = isSuccess, TxnOutcome = txnLogArgs1.ErrCode + " " + txnLogArgs1.OutcomeMsg, RespObj = txnLogArgs1.ErrInfo };
+                APITxnLogArgs startTxnLogArgs = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess, startTxnResp.TxnOutcome);
+                EinvSession.LogAPITxn(startTxnLogArgs);
+                return new TxnRespWithObj<string>() { IsSuccess = isSuccess, TxnOutcome = startTxnLogArgs.ErrCode + " " + startTxnLogArgs.OutcomeMsg, RespObj = startTxnLogArgs.ErrInfo };
             }
 
             if (UrlSegments.Contains("ewaybill"))
@@ -169,14 +169,14 @@ namespace BelteRio.API
                 EinvSession.AddApiHeaders(request);
                 if (dictionary?.Count > 0)
                 {
-                    foreach (KeyValuePair<string, string> dict in dictionary)
+                    foreach (KeyValuePair<string, string> queryParam in dictionary)
                     {
-                        request.AddParameter(dict.Key, dict.Value, ParameterType.QueryStringWithoutEncode);
+                        request.AddParameter(queryParam.Key, queryParam.Value, ParameterType.QueryStringWithoutEncode);
                     }
                 }
-                var EInvDetailResp = await client.ExecuteTaskAsync(request);
+                var response = await client.ExecuteTaskAsync(request);
 
-                txnLogArgs = await APITools.ScanAPIResponse(EinvSession, ApiAction, EInvDetailResp);
+                txnLogArgs = await APITools.ScanAPIResponse(EinvSession, ApiAction, response);
                 if ((txnLogArgs.ErrCode?.Equals("ARI1005") ?? false))
                 {
                     EinvSession.LogAPITxn(txnLogArgs);
@@ -187,7 +187,7 @@ namespace BelteRio.API
                 {
                     try
                     {
-                        RespPl respPl = JsonConvert.DeserializeObject<RespPl>(EInvDetailResp.Content);
+                        RespPl respPl = JsonConvert.DeserializeObject<RespPl>(response.Content);
                         decData = TPCrypto.AesDecryptData(respPl.Data, EinvSession.eInvApiLoginDetails.Sek);
                         strOutcome = "Request is Successful";
                     }
@@ -214,9 +214,9 @@ namespace BelteRio.API
             TxnResp startTxnResp = await EinvSession.StartAPITxn();
             if (!(isSuccess = startTxnResp.IsSuccess))
             {
-                APITxnLogArgs txnLogArgs1 = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess, startTxnResp.TxnOutcome);
-                EinvSession.LogAPITxn(txnLogArgs1);
-                return new TxnRespWithObj<string>() { IsSuccess = isSuccess, TxnOutcome = txnLogArgs1.ErrCode + " " + txnLogArgs1.OutcomeMsg, RespObj = txnLogArgs1.ErrInfo };
+                APITxnLogArgs startTxnLogArgs = APITools.SetAPITxnLogArgs(UrlSegments, isSuccess, startTxnResp.TxnOutcome);
+                EinvSession.LogAPITxn(startTxnLogArgs);
+                return new TxnRespWithObj<string>() { IsSuccess = isSuccess, TxnOutcome = startTxnLogArgs.ErrCode + " " + startTxnLogArgs.OutcomeMsg, RespObj = startTxnLogArgs.ErrInfo };
             }
 
             if (UrlSegments.Contains("ewaybill"))

@@ -164,16 +164,16 @@ namespace BelteRio.API
 
         public static RespGenIRNInvData ExtractDataFromSignedInv(string SignedInvoice)
         {
-            string base64JosePayload = Jose.JWT.Payload(SignedInvoice, true);
-            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            string jwtPayload = Jose.JWT.Payload(SignedInvoice, true);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(jwtPayload);
             RespGenIRNInvData signedData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedDt.data);
             return signedData;
         }
 
         public static RespGenIRNQrCodeData ExtractDataFromSignedQRCode(string SignedQRCode)
         {
-            string base64JosePayload = Jose.JWT.Payload(SignedQRCode, true);
-            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            string jwtPayload = Jose.JWT.Payload(SignedQRCode, true);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(jwtPayload);
             RespGenIRNQrCodeData signedData = JsonConvert.DeserializeObject<RespGenIRNQrCodeData>(extractedDt.data);
             return signedData;
         }
@@ -181,12 +181,12 @@ namespace BelteRio.API
         public static RespPlGenIRN ParseIrnResp(string RespContent, int QrCodeSize)
         {
             RespPlGenIRN respPlGenIRN = JsonConvert.DeserializeObject<RespPlGenIRN>(RespContent);
-            string base64JosePayload = Jose.JWT.Payload(respPlGenIRN.SignedInvoice, true);
-            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JosePayload);
+            string jwtPayload = Jose.JWT.Payload(respPlGenIRN.SignedInvoice, true);
+            ExtractedRespGenIRN extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(jwtPayload);
             respPlGenIRN.ExtractedSignedInvoiceData = JsonConvert.DeserializeObject<RespGenIRNInvData>(extractedDt.data);
             respPlGenIRN.JwtIssuer = extractedDt.iss;
-            string base64JwtPayload = Jose.JWT.Payload(respPlGenIRN.SignedQRCode, true);
-            extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(base64JwtPayload);
+            jwtPayload = Jose.JWT.Payload(respPlGenIRN.SignedQRCode, true);
+            extractedDt = JsonConvert.DeserializeObject<ExtractedRespGenIRN>(jwtPayload);
             respPlGenIRN.ExtractedSignedQrCode = JsonConvert.DeserializeObject<RespGenIRNQrCodeData>(extractedDt.data);
             QrCodeEncodingOptions options = new QrCodeEncodingOptions
             {
@@ -505,8 +505,8 @@ namespace BelteRio.API
                 TxnRespWithObj<RespPlGenIRN> txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
                 try
                 {
-                    RespPlGenIRN respPlGenEwbByIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
-                    txnRespWithObj.RespObj = respPlGenEwbByIRN;
+                    RespPlGenIRN respPlGenIRN = ParseIrnResp(TxnResp.RespObj, QrCodeSize);
+                    txnRespWithObj.RespObj = respPlGenIRN;
                     txnRespWithObj.IsSuccess = isSuccess;
                     txnRespWithObj.TxnOutcome = strOutcome;
                 }
@@ -520,10 +520,10 @@ namespace BelteRio.API
             else
             {
                 TxnRespWithObj<RespPlGenIRN> txnRespWithObj = new TxnRespWithObj<RespPlGenIRN>();
-                RespPlGenIRN respPlGenEwbByIRN = new RespPlGenIRN();
+                RespPlGenIRN respPlGenIRN = new RespPlGenIRN();
                 txnRespWithObj.IsSuccess = false;
                 txnRespWithObj.TxnOutcome = strOutcome;
-                txnRespWithObj.RespObj = respPlGenEwbByIRN;
+                txnRespWithObj.RespObj = respPlGenIRN;
                 txnRespWithObj.ErrorDetails = TxnResp.ErrorDetails;
                 txnRespWithObj.InfoDetails = TxnResp.InfoDetails;
                 return txnRespWithObj;
