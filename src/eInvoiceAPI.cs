@@ -53,7 +53,7 @@ namespace BelteRio.API
                     txnLogArgs = APITools.SetAPITxnLogArgs("Auth", isSuccess = false, cex.Message + " - Error While Deserializing Responce", txnLogArgs.ErrCode, response.Content);
                     eInvSession.LogAPITxn(txnLogArgs);
                     return new TxnRespWithObj<eInvoiceSession> { IsSuccess = isSuccess, TxnOutcome = txnLogArgs.OutcomeMsg, RespObj = eInvSession };
-                };
+                }
 
                 if (isSuccess = txnLogArgs.IsSuccess)
                 {
